@@ -49,6 +49,13 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
             // never throws into callers.
             try
             {
+                lock (IsLoggingEnabledLock)
+                {
+                    if (!IsLoggingEnabled)
+                    {
+                        return;
+                    }
+                }
                 byte[] bytes = Encoding.Unicode.GetBytes(msg);
                 if(bytes.Length>2048)
                 {
@@ -69,6 +76,13 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
         {
             try
             {
+                lock (IsLoggingEnabledLock)
+                {
+                    if (!IsLoggingEnabled)
+                    {
+                        return;
+                    }
+                }
                 // The critical channel allows up to 10240 bytes, which is 5120 UTF-16 chars.
                 byte[] bytes = Encoding.Unicode.GetBytes(msg);
                 if(bytes.Length > 10240)

@@ -2,8 +2,6 @@ using System.Threading;
 using Thinktecture.Relay.OnPremiseConnectorService;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace OnPremiseConnectorService.Tests
 {
     public class ProgramTests
