@@ -1,0 +1,133 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Thinktecture.Relay.OnPremiseConnectorService;
+using Xunit;
+
+namespace OnPremiseConnectorService.Tests
+{
+    public class Deployment : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        public Deployment()
+        {
+            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+            Assert.Equal(0, Run("bash", "\"" + root + "/stubs/deploy.sh\" \"" + Dir + "\"", "", false).ExitCode);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Dir, true);
+        }
+
+        public string CopyOf()
+        {
+            string copy = Dir + "-copy";
+            Run("cp", "-r \"" + Dir + "\" \"" + copy + "\"", "", false);
+            return copy;
+        }
+
+        /// <summary>Runs a command; Output holds its standard output, then its standard error.</summary>
+        public (int ExitCode, string Output) Run(string file, string args, string input, bool trusted)
+        {
+            var info = new ProcessStartInfo(file, args)
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            info.EnvironmentVariables.Remove("DRALEBEX_TRACE");
+            info.EnvironmentVariables.Remove("WINTRUST_CAFILE");
+            if (trusted)
+            {
+                info.EnvironmentVariables["WINTRUST_CAFILE"] = Path.Combine(Dir, "trust/root.crt");
+            }
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var process = Process.Start(info))
+            {
+                process.StandardInput.Write(input);
+                process.StandardInput.Close();
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd() + error.Result;
+                Assert.True(process.WaitForExit(120000));
+                return (process.ExitCode, output);
+            }
+        }
+
+        public (int ExitCode, string Output) Start(string dir, string input = "", bool trusted = true)
+        {
+            return Run("mono", "\"" + Path.Combine(dir, "OnPremiseConnectorService.exe") + "\"", input, trusted);
+        }
+    }
+
+    public class DeployTests : IClassFixture<Deployment>
+    {
+        private readonly Deployment deployment;
+
+        public DeployTests(Deployment deployment)
+        {
+            this.deployment = deployment;
+        }
+
+        private static int Count(string output, string text)
+        {
+            return Regex.Matches(output, Regex.Escape(text)).Count;
+        }
+
+        [Fact]
+        public void CheckedModulesStartTheManagerUntilItsStopCallback()
+        {
+            var run = deployment.Start(deployment.Dir, "stop 3\n");
+            Assert.Equal(18, Count(run.Output, "check success: " + deployment.Dir + "/"));
+            Assert.Contains("Load Zaw.CmdMgr: " + deployment.Dir + "/BriveriaLinkRemoteCmdManager.dll", run.Output);
+            Assert.Contains("CommandManager started: ASUSZAW-", run.Output);
+            Assert.Contains("CommandManager stopped", run.Output);
+            Assert.Equal(3, run.ExitCode);
+        }
+
+        [Fact]
+        public void AlteredOrMissingModuleStopsBeforeLoading()
+        {
+            string copy = deployment.CopyOf();
+            try
+            {
+                string altered = Path.Combine(copy, "LumiSoft.Net.dll");
+                byte[] bytes = File.ReadAllBytes(altered);
+                bytes[1024] ^= 0xFF;
+                File.WriteAllBytes(altered, bytes);
+                File.Delete(Path.Combine(copy, "Udt.dll"));
+                var run = deployment.Start(copy, "stop 3\n");
+                Assert.Contains("check failed: " + altered + ":", run.Output);
+                Assert.Contains("doesn't exist: " + Path.Combine(copy, "Udt.dll") + ":", run.Output);
+                Assert.Equal(16, Count(run.Output, "check success: "));
+                Assert.DoesNotContain("Load Zaw.CmdMgr", run.Output);
+                Assert.Equal(0, run.ExitCode);
+            }
+            finally
+            {
+                Directory.Delete(copy, true);
+            }
+        }
+
+        [Fact]
+        public void NoModulePassesWithoutTheTrustedRoot()
+        {
+            var run = deployment.Start(deployment.Dir, "stop 3\n", false);
+            Assert.Equal(18, Count(run.Output, "check failed: "));
+            Assert.Equal(0, Count(run.Output, "check success: "));
+            Assert.Equal(0, run.ExitCode);
+        }
+
+        [Fact]
+        public void ModuleVerificationRefusesUnsignedAndOtherSigners()
+        {
+            Assert.False(ModuleChecker.ModuleVerification(typeof(Program).Assembly));
+            Assert.False(ModuleChecker.ModuleVerification(Assembly.LoadFrom(Path.Combine(deployment.Dir, "LumiSoft.Net.dll"))));
+        }
+    }
+}
