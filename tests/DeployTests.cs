@@ -123,6 +123,60 @@ namespace OnPremiseConnectorService.Tests
             Assert.Equal(0, run.ExitCode);
         }
 
+        private static void WithDebugFile(string name, string content, Action run)
+        {
+            string folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/BRIVERIA/BRIVERIA System Control Interface/LinktoMyBRIVERIA";
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, name), content);
+            try
+            {
+                run();
+            }
+            finally
+            {
+                File.Delete(Path.Combine(folder, name));
+            }
+        }
+
+        [Fact]
+        public void DebugSettingIsLoggedAndTheCheckStillRuns()
+        {
+            WithDebugFile("dbgsetting", "{\"dbg_signflag\":\"mod_chk_bypass\"}", () =>
+            {
+                var run = deployment.Start(deployment.Dir, "stop 0\n");
+                Assert.Contains("signflag: mod_chk_bypass", run.Output);
+                Assert.Contains("Start mod check...(official release build)", run.Output);
+                Assert.Equal(18, Count(run.Output, "check success: "));
+            });
+            WithDebugFile("dbgsetting", "not json", () =>
+            {
+                Assert.Contains("no dbg_signflag", deployment.Start(deployment.Dir, "stop 0\n").Output);
+            });
+        }
+
+        [Fact]
+        public void CrashIsLoggedWithTheExceptionOnlyUnderTheMarker()
+        {
+            string copy = deployment.CopyOf();
+            try
+            {
+                File.Delete(Path.Combine(copy, "libWintrust.so"));
+                var run = deployment.Start(copy);
+                Assert.Matches(@"\[Program\.cs\] Service crashed: \d+\n", run.Output);
+                Assert.Equal(0, run.ExitCode);
+                WithDebugFile("zawdbg", "", () =>
+                {
+                    run = deployment.Start(copy);
+                    Assert.Matches(@"\[Program\.cs\] Service crashed: .*Wintrust\.dll.*: \d+\n", run.Output);
+                    Assert.Equal(0, run.ExitCode);
+                });
+            }
+            finally
+            {
+                Directory.Delete(copy, true);
+            }
+        }
+
         [Fact]
         public void ModuleVerificationRefusesUnsignedAndOtherSigners()
         {
