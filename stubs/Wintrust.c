@@ -1,6 +1,7 @@
 /* Stand-in for Windows' Wintrust.dll, built as libWintrust.so. WinVerifyTrust checks the
    Authenticode signature of the file named in WINTRUST_DATA with Debian's osslsigncode, trusting
    the roots in the file that the environment setting WINTRUST_CAFILE names. */
+#include <fcntl.h>
 #include <spawn.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -46,7 +47,7 @@ uint32_t WinVerifyTrust(void *hWnd, void *pgActionID, WINTRUST_DATA *data)
     char *argv[] = { "osslsigncode", "verify", "-in", data->pFile->pcwszFilePath, ca ? "-CAfile" : NULL, ca, NULL };
     posix_spawn_file_actions_t quiet;
     posix_spawn_file_actions_init(&quiet);
-    posix_spawn_file_actions_addopen(&quiet, 1, "/dev/null", 1, 0);
+    posix_spawn_file_actions_addopen(&quiet, 1, "/dev/null", O_WRONLY, 0);
     posix_spawn_file_actions_adddup2(&quiet, 1, 2);
     pid_t pid;
     int status = 0;

@@ -16,7 +16,8 @@ namespace OnPremiseConnectorService.Tests
         public Deployment()
         {
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-            Assert.Equal(0, Run("bash", "\"" + root + "/stubs/deploy.sh\" \"" + Dir + "\"", "", false).ExitCode);
+            var deploy = Run("bash", "\"" + root + "/stubs/deploy.sh\" \"" + Dir + "\"", "", false);
+            Assert.True(deploy.ExitCode == 0, deploy.Output);
         }
 
         public void Dispose()
@@ -85,7 +86,8 @@ namespace OnPremiseConnectorService.Tests
             var run = deployment.Start(deployment.Dir, "stop 3\n");
             Assert.Equal(18, Count(run.Output, "check success: " + deployment.Dir + "/"));
             Assert.Contains("Load Zaw.CmdMgr: " + deployment.Dir + "/BriveriaLinkRemoteCmdManager.dll", run.Output);
-            Assert.Contains("CommandManager started: ASUSZAW-", run.Output);
+            object appGuid = typeof(OnPremisesService).GetField("AppGuid", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Contains("CommandManager started: " + appGuid + "\n", run.Output);
             Assert.Contains("CommandManager stopped", run.Output);
             Assert.Equal(3, run.ExitCode);
         }
