@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Thinktecture.Relay.OnPremiseConnectorService;
@@ -12,6 +11,7 @@ namespace OnPremiseConnectorService.Tests
     public class Deployment : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private string Copy => Dir + "-copy";
 
         public Deployment()
         {
@@ -23,13 +23,15 @@ namespace OnPremiseConnectorService.Tests
         public void Dispose()
         {
             Directory.Delete(Dir, true);
+            Run("rm", "-rf \"" + Copy + "\"", "", false);
         }
 
+        /// <summary>A fresh copy of the deployment, replacing the one before; Dispose removes it.</summary>
         public string CopyOf()
         {
-            string copy = Dir + "-copy";
-            Run("cp", "-r \"" + Dir + "\" \"" + copy + "\"", "", false);
-            return copy;
+            Run("rm", "-rf \"" + Copy + "\"", "", false);
+            Run("cp", "-r \"" + Dir + "\" \"" + Copy + "\"", "", false);
+            return Copy;
         }
 
         /// <summary>Runs a command; Output holds its standard output, then its standard error.</summary>
@@ -96,24 +98,17 @@ namespace OnPremiseConnectorService.Tests
         public void AlteredOrMissingModuleStopsBeforeLoading()
         {
             string copy = deployment.CopyOf();
-            try
-            {
-                string altered = Path.Combine(copy, "LumiSoft.Net.dll");
-                byte[] bytes = File.ReadAllBytes(altered);
-                bytes[1024] ^= 0xFF;
-                File.WriteAllBytes(altered, bytes);
-                File.Delete(Path.Combine(copy, "Udt.dll"));
-                var run = deployment.Start(copy, "stop 3\n");
-                Assert.Contains("check failed: " + altered + ":", run.Output);
-                Assert.Contains("doesn't exist: " + Path.Combine(copy, "Udt.dll") + ":", run.Output);
-                Assert.Equal(16, Count(run.Output, "check success: "));
-                Assert.DoesNotContain("Load Zaw.CmdMgr", run.Output);
-                Assert.Equal(0, run.ExitCode);
-            }
-            finally
-            {
-                Directory.Delete(copy, true);
-            }
+            string altered = Path.Combine(copy, "LumiSoft.Net.dll");
+            byte[] bytes = File.ReadAllBytes(altered);
+            bytes[1024] ^= 0xFF;
+            File.WriteAllBytes(altered, bytes);
+            File.Delete(Path.Combine(copy, "Udt.dll"));
+            var run = deployment.Start(copy, "stop 3\n");
+            Assert.Contains("check failed: " + altered + ":", run.Output);
+            Assert.Contains("doesn't exist: " + Path.Combine(copy, "Udt.dll") + ":", run.Output);
+            Assert.Equal(16, Count(run.Output, "check success: "));
+            Assert.DoesNotContain("Load Zaw.CmdMgr", run.Output);
+            Assert.Equal(0, run.ExitCode);
         }
 
         [Fact]
@@ -160,23 +155,16 @@ namespace OnPremiseConnectorService.Tests
         public void CrashIsLoggedWithTheExceptionOnlyUnderTheMarker()
         {
             string copy = deployment.CopyOf();
-            try
+            File.Delete(Path.Combine(copy, "libWintrust.so"));
+            var run = deployment.Start(copy);
+            Assert.Matches(@"\[Program\.cs\] Service crashed: \d+\n", run.Output);
+            Assert.Equal(0, run.ExitCode);
+            WithDebugFile("zawdbg", "", () =>
             {
-                File.Delete(Path.Combine(copy, "libWintrust.so"));
-                var run = deployment.Start(copy);
-                Assert.Matches(@"\[Program\.cs\] Service crashed: \d+\n", run.Output);
+                run = deployment.Start(copy);
+                Assert.Matches(@"\[Program\.cs\] Service crashed: .*Wintrust\.dll.*: \d+\n", run.Output);
                 Assert.Equal(0, run.ExitCode);
-                WithDebugFile("zawdbg", "", () =>
-                {
-                    run = deployment.Start(copy);
-                    Assert.Matches(@"\[Program\.cs\] Service crashed: .*Wintrust\.dll.*: \d+\n", run.Output);
-                    Assert.Equal(0, run.ExitCode);
-                });
-            }
-            finally
-            {
-                Directory.Delete(copy, true);
-            }
+            });
         }
 
         [Fact]
