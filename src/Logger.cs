@@ -64,9 +64,15 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
                 // Pinned so the buffer cannot move while native code reads it; the length passed
                 // is in bytes, not chars.
                 GCHandle arrHandle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-                IntPtr arrPtr = arrHandle.AddrOfPinnedObject();
-                TraceOutput(bytes.Length, arrPtr);
-                arrHandle.Free();
+                try
+                {
+                    IntPtr arrPtr = arrHandle.AddrOfPinnedObject();
+                    TraceOutput(bytes.Length, arrPtr);
+                }
+                finally
+                {
+                    arrHandle.Free();
+                }
             }
             catch (Exception ex)
             {
@@ -90,9 +96,15 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
                     return;
                 }
                 GCHandle arrHandle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-                IntPtr arrPtr = arrHandle.AddrOfPinnedObject();
-                TraceOutputCritical(bytes.Length, arrPtr);
-                arrHandle.Free();
+                try
+                {
+                    IntPtr arrPtr = arrHandle.AddrOfPinnedObject();
+                    TraceOutputCritical(bytes.Length, arrPtr);
+                }
+                finally
+                {
+                    arrHandle.Free();
+                }
             }
             catch (Exception ex)
             {

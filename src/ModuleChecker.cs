@@ -44,6 +44,7 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
                 wvtData.dwStateAction = StateAction.Close;
                 Marshal.StructureToPtr(wvtData, pWVTData, false);
                 WinVerifyTrust(hWnd, pGuid, pWVTData);
+                wvtData.Dispose();
             }
             return result;
         }
@@ -176,8 +177,7 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
         {
             if (dwUnionChoice == UnionChoice.File)
             {
-                WINTRUST_FILE_INFO info = new WINTRUST_FILE_INFO();
-                Marshal.PtrToStructure(pFileInfo, info);
+                WINTRUST_FILE_INFO info = (WINTRUST_FILE_INFO)Marshal.PtrToStructure(pFileInfo, typeof(WINTRUST_FILE_INFO));
                 info.Dispose();
                 Marshal.DestroyStructure(pFileInfo, typeof(WINTRUST_FILE_INFO));
             }

@@ -66,6 +66,7 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
                         msg += ": " + ex.Message;
                     }
                     Logger.Instance.LogOutput(msg);
+                    _exit_code = 1;
                 }
                 finally
                 {
@@ -74,7 +75,7 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
                     mutex.ReleaseMutex();
                 }
             }
-            // This is 0 unless Stop(int) supplied a code.
+            // This is 0 unless Stop(int) supplied a code, or 1 after a crash.
             return _exit_code;
         }
     }

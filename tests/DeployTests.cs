@@ -158,12 +158,12 @@ namespace OnPremiseConnectorService.Tests
             File.Delete(Path.Combine(copy, "libWintrust.so"));
             var run = deployment.Start(copy);
             Assert.Matches(@"\[Program\.cs\] Service crashed: \d+\n", run.Output);
-            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(1, run.ExitCode);
             WithDebugFile("zawdbg", "", () =>
             {
                 run = deployment.Start(copy);
                 Assert.Matches(@"\[Program\.cs\] Service crashed: .*Wintrust\.dll.*: \d+\n", run.Output);
-                Assert.Equal(0, run.ExitCode);
+                Assert.Equal(1, run.ExitCode);
             });
         }
 
