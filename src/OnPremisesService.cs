@@ -93,10 +93,9 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
                         cmdType = CmdMgrAssembly.GetType("BRIVERIA.Zaw.CommandManager");
                         if (cmdType != null)
                         {
-                            var obj = _stopMethod;
                             // CommandManager needs a constructor taking one Action<int>. This
                             // callback lets it end the process with an exit code.
-                            _cmdManager = Activator.CreateInstance(cmdType, obj);
+                            _cmdManager = Activator.CreateInstance(cmdType, _stopMethod);
                             if (_cmdManager != null)
                             {
                                 object[] param = { AppGuid };
@@ -136,8 +135,7 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
             {
                 try
                 {
-                    var param = string.Empty;
-                    cmdType.GetMethod("Stop").Invoke(_cmdManager, new object[] { param });
+                    cmdType.GetMethod("Stop").Invoke(_cmdManager, new object[] { string.Empty });
                 }
                 catch (Exception ex)
                 {
