@@ -114,10 +114,10 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
         /// Unless onlymsg is set, the output is "[file] message: line", for example "[Program.cs]
         /// Start: 42".
         /// </summary>
-        public void LogOutput(string message, bool onlymsg = false, [CallerLineNumber] int lineNumber = 0, [CallerFilePath] string filepname = "")
+        public void LogOutput(string message, bool onlymsg = false, [CallerLineNumber] int lineNumber = 0, [CallerFilePath] string filePath = "")
         {
             string log = string.Empty;
-            string file = Path.GetFileName(filepname);
+            string file = Path.GetFileName(filePath);
             if (onlymsg)
             {
                 log = message;

@@ -66,8 +66,8 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
         /// </summary>
         public static bool ModuleVerification(Assembly asm)
         {
-            X509Certificate certificateTest = asm.GetModules().First().GetSignerCertificate();
-            if (certificateTest != null && certificateTest.Subject.Contains(CASubject) && CaSN_List.Contains(certificateTest.GetSerialNumberString()))
+            X509Certificate certificate = asm.GetModules().First().GetSignerCertificate();
+            if (certificate != null && certificate.Subject.Contains(CASubject) && CaSN_List.Contains(certificate.GetSerialNumberString()))
             {
                 return true;
             }
@@ -134,7 +134,7 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
     {
         public uint cbStruct;
         public IntPtr pPolicyCallbackData;
-        public IntPtr pSIPCientData;
+        public IntPtr pSIPClientData;
         public UiChoice dwUIChoice;
         public RevocationCheckFlags fdwRevocationChecks;
         public UnionChoice dwUnionChoice;
@@ -150,7 +150,7 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
         {
             cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA));
             pPolicyCallbackData = IntPtr.Zero;
-            pSIPCientData = IntPtr.Zero;
+            pSIPClientData = IntPtr.Zero;
             dwUIChoice = UiChoice.NoUI;
             dwUnionChoice = UnionChoice.File;
             fdwRevocationChecks = RevocationCheckFlags.None;

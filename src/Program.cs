@@ -8,7 +8,7 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
 {
     static class Program
     {
-        private static readonly string appGuid = "_BRIVERIA_ANYWHERE";
+        private static readonly string mutexName = "_BRIVERIA_ANYWHERE";
         /// <summary>
         /// Set by Stop, either from the service or from the command manager's callback; Main blocks
         /// on it.
@@ -32,7 +32,7 @@ namespace Thinktecture.Relay.OnPremiseConnectorService
         {
             // The "Global\" prefix makes this single-instance across all sessions. WaitOne(0)
             // returns at once, and a second instance exits with 1.
-            using (Mutex mutex = new Mutex(false, "Global\\" + appGuid))
+            using (Mutex mutex = new Mutex(false, "Global\\" + mutexName))
             {
                 if (!mutex.WaitOne(0, false))
                 {
