@@ -86,7 +86,7 @@ namespace OnPremiseConnectorService.Tests
         public void CheckedModulesStartTheManagerUntilItsStopCallback()
         {
             var run = deployment.Start(deployment.Dir, "stop 3\n");
-            Assert.Equal(18, Count(run.Output, "check success: " + deployment.Dir + "/"));
+            Assert.Equal(ModuleList.mod_check_list.Length, Count(run.Output, "check success: " + deployment.Dir + "/"));
             Assert.Contains("Load Zaw.CmdMgr: " + deployment.Dir + "/BriveriaLinkRemoteCmdManager.dll", run.Output);
             object appGuid = typeof(OnPremisesService).GetField("AppGuid", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             Assert.Contains("CommandManager started: " + appGuid + "\n", run.Output);
@@ -106,7 +106,7 @@ namespace OnPremiseConnectorService.Tests
             var run = deployment.Start(copy, "stop 3\n");
             Assert.Contains("check failed: " + altered + ":", run.Output);
             Assert.Contains("doesn't exist: " + Path.Combine(copy, "Udt.dll") + ":", run.Output);
-            Assert.Equal(16, Count(run.Output, "check success: "));
+            Assert.Equal(ModuleList.mod_check_list.Length - 2, Count(run.Output, "check success: "));
             Assert.DoesNotContain("Load Zaw.CmdMgr", run.Output);
             Assert.Equal(0, run.ExitCode);
         }
@@ -115,7 +115,7 @@ namespace OnPremiseConnectorService.Tests
         public void NoModulePassesWithoutTheTrustedRoot()
         {
             var run = deployment.Start(deployment.Dir, "stop 3\n", false);
-            Assert.Equal(18, Count(run.Output, "check failed: "));
+            Assert.Equal(ModuleList.mod_check_list.Length, Count(run.Output, "check failed: "));
             Assert.Equal(0, Count(run.Output, "check success: "));
             Assert.Equal(0, run.ExitCode);
         }
@@ -143,7 +143,7 @@ namespace OnPremiseConnectorService.Tests
                 var run = deployment.Start(deployment.Dir, "stop 0\n");
                 Assert.Contains("signflag: mod_chk_bypass", run.Output);
                 Assert.Contains("Start mod check...(official release build)", run.Output);
-                Assert.Equal(18, Count(run.Output, "check success: "));
+                Assert.Equal(ModuleList.mod_check_list.Length, Count(run.Output, "check success: "));
             });
             WithDebugFile("dbgsetting", "not json", () =>
             {
